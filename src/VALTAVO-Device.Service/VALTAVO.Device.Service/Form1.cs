@@ -54,7 +54,7 @@ namespace WindowsFormsApp2
         public static bool IsServerConnected()
         {
 
-            string connectionString = @"Data Source=192.168.1.18;Initial Catalog=VALTAVO01;Persist Security Info=True;User ID=sa;Password=<password>";
+            string connectionString = System.Configuration.ConfigurationManager.ConnectionStrings["DeviceService"].ConnectionString;
             SqlConnection connection = new SqlConnection(connectionString);
             try
             {
@@ -69,13 +69,13 @@ namespace WindowsFormsApp2
         List<Computer> tamComputer = new List<Computer>();
         public void WriteToData()
         {
-            string connectionString = @"Data Source=192.168.1.18;Initial Catalog=VALTAVO01;Persist Security Info=True;User ID=sa;Password=<password>";
+            string connectionString = System.Configuration.ConfigurationManager.ConnectionStrings["DeviceService"].ConnectionString;
             SqlConnection conn = new SqlConnection(connectionString);
 
-            string CPU = "test";
+            string CPU = GetComponent("Win32_Processor", "Name");
             string GPU = GetComponent("Win32_VideoCOntroller", "Name");
             string seribo = GetComponent("Win32_BaseBoard", "SerialNumber");
-            string seri = GetComponent("Win32_BaseBoard", "SerialNumber");
+            string seri = GetComponent("Win32_PhysicalMemory", "SerialNumber");
             string Name = GetComponent("Win32_ComputerSystem ", "name");
             string Model = GetComponent("Win32_ComputerSystem ", "Model");
             string UserName = GetComponent("Win32_ComputerSystem ", "UserName");
