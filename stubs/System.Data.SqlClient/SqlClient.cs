@@ -75,9 +75,14 @@ namespace System.Data.SqlClient
             this.parameters = parameters;
         }
 
+        // As SQL Server converts a string to the column's type, PostgreSQL gets a string untyped.
         public void Add(string parameterName, object value)
         {
-            parameters.AddWithValue(parameterName, value);
+            NpgsqlParameter parameter = parameters.AddWithValue(parameterName, value);
+            if (value is string)
+            {
+                parameter.NpgsqlDbType = NpgsqlTypes.NpgsqlDbType.Unknown;
+            }
         }
     }
 }

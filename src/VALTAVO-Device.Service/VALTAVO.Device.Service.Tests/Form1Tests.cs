@@ -22,6 +22,7 @@ namespace WindowsFormsApp2.Tests
         const string Unreachable = "127.0.0.2";
         const string UninstallKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
         readonly string work = Path.Combine(Path.GetTempPath(), "valtavo-" + Guid.NewGuid().ToString("N"));
+        string Disconnect => Path.Combine(work, "Disconnect.txt");
         readonly Form1 form = new Form1();
 
         public Form1Tests()
@@ -59,10 +60,15 @@ namespace WindowsFormsApp2.Tests
             }
         }
 
-        // The start, as a user runs it, in the working folder.
-        void Start()
+        // The start, as a user runs it, in the working folder, in the given locale if any.
+        void Start(string locale = null)
         {
-            using (Process process = Process.Start(new ProcessStartInfo("mono", "\"" + Program + "\"") { WorkingDirectory = work, UseShellExecute = false }))
+            var start = new ProcessStartInfo("mono", "\"" + Program + "\"") { WorkingDirectory = work, UseShellExecute = false };
+            if (locale != null)
+            {
+                start.EnvironmentVariables["LANG"] = locale;
+            }
+            using (Process process = Process.Start(start))
             {
                 Assert.True(process.WaitForExit(60000), "the start did not end by itself");
             }
@@ -75,7 +81,7 @@ namespace WindowsFormsApp2.Tests
             {
                 db.Open();
                 var rows = new List<string[]>();
-                using (NpgsqlDataReader reader = new NpgsqlCommand("SELECT Time, Name, UserName, IsAdmin, Model, CPU, GPU, Board, RAM, SeriRAM, DiskComputer, MAC, AppList, DiskInfor, ComputerName FROM dbo.DeviceService ORDER BY ctid", db).ExecuteReader())
+                using (NpgsqlDataReader reader = new NpgsqlCommand("SELECT Time::text, Name, UserName, IsAdmin, Model, CPU, GPU, Board, RAM, SeriRAM, DiskComputer, MAC, AppList, DiskInfor, ComputerName FROM dbo.DeviceService ORDER BY ctid", db).ExecuteReader())
                 {
                     while (reader.Read())
                     {
@@ -94,7 +100,7 @@ namespace WindowsFormsApp2.Tests
             Assert.Contains("/" + new DriveInfo("/").TotalSize / (1024 * 1024 * 1024), fields[10]);
             Assert.Equal(NetworkInterface.GetAllNetworkInterfaces().Select(card => card.GetPhysicalAddress().ToString()).First(mac => mac != ""), fields[11]);
             Assert.Contains("Google Chrome$", fields[12]);
-            Assert.Equal("Name: Samsung SSD 860 EVO 500GB. Serial: S3Z1NB0K123456. Size: 500105249280Name: ST1000DM010-2EP102. Serial: ZN1ABC23. Size: 1000202273280", fields[13]);
+            Assert.Equal("Name: Samsung SSD 860 EVO 500GB. Serial: S3Z1NB0K123456. Size: 500105249280Name: ST1000DM010-2EP102. Serial: ZN1ABC23. Size: 1000202273280Name: Generic- SD/MMC USB Device. Serial: . Size: ", fields[13]);
         }
 
         [Fact]
@@ -127,7 +133,7 @@ namespace WindowsFormsApp2.Tests
             Start();
             Start();
 
-            string[] lines = File.ReadAllLines(Path.Combine(work, "Disconnect.txt"));
+            string[] lines = File.ReadAllLines(Disconnect);
             Assert.Equal(2, lines.Length);
             foreach (string line in lines)
             {
@@ -170,16 +176,17 @@ namespace WindowsFormsApp2.Tests
             string[] row = Rows().Skip(before).Single();
             AssertStandInMachine(row);
             Assert.Equal(WindowsIdentity.GetCurrent().Name, row[14]);
-            Assert.Equal(WindowsIdentity.GetCurrent().Name, row[14]);
         }
 
         [Fact]
         public void Start_Connected_ReplaysDisconnectFileBeforeTheCurrentRow()
         {
+            string archive = Path.Combine(work, "Disconnect" + DateTime.Now.Day + "-" + DateTime.Now.Month + "-" + DateTime.Now.Year + ".txt");
+            DateTime started = DateTime.Now.AddSeconds(-1);
             PointSettingAt(Unreachable);
-            Start();
-            Start();
-            string[] offline = File.ReadAllLines(Path.Combine(work, "Disconnect.txt"));
+            Start("en_GB.UTF-8");
+            Start("en_GB.UTF-8");
+            string[] offline = File.ReadAllLines(Disconnect);
             int before = Rows().Count;
 
             PointSettingAt("localhost");
@@ -187,11 +194,41 @@ namespace WindowsFormsApp2.Tests
 
             List<string[]> rows = Rows().Skip(before).ToList();
             Assert.Equal(3, rows.Count);
-            Assert.Equal(offline[0].Split('~'), rows[0].Take(14));
-            Assert.Equal(offline[1].Split('~'), rows[1].Take(14));
+            for (int i = 0; i < 2; i++)
+            {
+                Assert.InRange(DateTime.Parse(rows[i][0]), started, DateTime.Now);
+                Assert.Equal(offline[i].Split('~').Skip(1), rows[i].Skip(1).Take(13));
+            }
             AssertStandInMachine(rows[2]);
-            Assert.False(File.Exists(Path.Combine(work, "Disconnect.txt")));
-            Assert.True(File.Exists(Path.Combine(work, "Disconnect" + DateTime.Now.Day + "-" + DateTime.Now.Month + "-" + DateTime.Now.Year + ".txt")));
+            Assert.False(File.Exists(Disconnect));
+            Assert.Equal(offline, File.ReadAllLines(archive));
+
+            // A second backlog on the same day joins the first in its archive.
+            PointSettingAt(Unreachable);
+            Start();
+            PointSettingAt("localhost");
+            Start();
+
+            Assert.Equal(5, Rows().Count - before);
+            Assert.False(File.Exists(Disconnect));
+            Assert.Equal(3, File.ReadAllLines(archive).Length);
+        }
+
+        [Fact]
+        public void Start_Connected_KeepsOnlyTheLinesNotYetStoredWhenTheReplayStopsPartway()
+        {
+            PointSettingAt(Unreachable);
+            Start();
+            string cut = File.ReadAllText(Disconnect).Substring(0, 40);
+            File.AppendAllText(Disconnect, cut);
+            int before = Rows().Count;
+
+            PointSettingAt("localhost");
+            Start();
+            Start();
+
+            Assert.Equal(3, Rows().Count - before);
+            Assert.Equal(cut, File.ReadAllText(Disconnect).TrimEnd());
         }
     }
 }

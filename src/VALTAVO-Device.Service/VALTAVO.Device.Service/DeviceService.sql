@@ -1,7 +1,8 @@
 -- dbo.DeviceService: one row for each inventory that Form1.WriteToData stores.
--- Plain types that SQL Server and PostgreSQL both take: Time gets a DateTime for the current row and a string for a replayed one.
+-- Time gets a DateTime for the current row and, for a replayed one, the string that the server converts;
+-- stubs/setup.sh gives PostgreSQL a datetime.
 CREATE TABLE dbo.DeviceService (
-    Time varchar(50),
+    Time datetime,
     Name varchar(255),
     UserName varchar(255),
     IsAdmin varchar(10),

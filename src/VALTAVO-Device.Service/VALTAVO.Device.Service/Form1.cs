@@ -59,6 +59,7 @@ namespace WindowsFormsApp2
             try
             {
                 connection.Open();
+                connection.Close();
                 return true;
             }
             catch (SqlException)
@@ -92,6 +93,7 @@ namespace WindowsFormsApp2
                 {
 
 
+                    int sent = 0;
                     try
                     {
                         // Disconnect file
@@ -103,7 +105,7 @@ namespace WindowsFormsApp2
                             {
                                 conn.Close();
                                 string[] result = s.Split('~');
-                                string query1 = "INSERT INTO dbo.DeviceService (Time, Name, UserName, IsAdmin, Model, CPU, GPU, Board, RAM, SeriRAM, DiskComputer, MAC, AppList, DiskInfor) values(@Time, @Name, @UserName, @IsAdmin, @Model, @CPU, @GPU, @Board, @RAM, @SeriRAM, @DiskComputer, @MAC, @AppList, @DiskInfor)";
+                                string query1 = "INSERT INTO dbo.DeviceService (Time, Name, UserName, IsAdmin, ComputerName, Model, CPU, GPU, Board, RAM, SeriRAM, DiskComputer, MAC, AppList, DiskInfor) values(@Time, @Name, @UserName, @IsAdmin, @ComputerName, @Model, @CPU, @GPU, @Board, @RAM, @SeriRAM, @DiskComputer, @MAC, @AppList, @DiskInfor)";
                                 SqlCommand comd1 = new SqlCommand(query1, conn);
                                 comd1.Parameters.Add("@Time", result[0]);
                                 comd1.Parameters.Add("@Name", result[1]);
@@ -123,13 +125,16 @@ namespace WindowsFormsApp2
 
                                 conn.Open();
                                 comd1.ExecuteNonQuery();
+                                sent++;
                             }
 
-                            System.IO.File.Move("Disconnect.txt", "Disconnect"+ (DateTime.Now.Day).ToString()+"-"+ (DateTime.Now.Month).ToString() + "-"+ (DateTime.Now.Year).ToString()+".txt");
+                            System.IO.File.AppendAllText("Disconnect"+ (DateTime.Now.Day).ToString()+"-"+ (DateTime.Now.Month).ToString() + "-"+ (DateTime.Now.Year).ToString()+".txt", System.IO.File.ReadAllText("Disconnect.txt"));
+                            System.IO.File.Delete("Disconnect.txt");
                         }
                     }
                     catch (Exception)
                     {
+                        if (sent > 0) File.WriteAllLines("Disconnect.txt", File.ReadAllLines("Disconnect.txt").Skip(sent));
                         Console.Write("OK");
                     }
                     conn.Close();
@@ -157,7 +162,7 @@ namespace WindowsFormsApp2
                 }
                 else
                 {
-                    string writeText = DateTime.Now.ToString() +
+                    string writeText = DateTime.Now.ToString("s") +
                                   "~" + Name +
                                   "~" + UserName +
                                   "~" + isAdmin +
@@ -180,6 +185,10 @@ namespace WindowsFormsApp2
             {  
                 Console.Write("Not OK");
             }                  
+            finally
+            {
+                conn.Close();
+            }
         }
         
         public static string IsAdministrator()
@@ -220,7 +229,7 @@ namespace WindowsFormsApp2
             string disk = "";
             foreach (ManagementObject wmi_HD in searcher.Get())
             {
-                disk += "Name: " + wmi_HD["Model"].ToString() + ". Serial: " + wmi_HD["SerialNumber"].ToString() + ". Size: " + wmi_HD["Size"].ToString();
+                disk += "Name: " + wmi_HD["Model"] + ". Serial: " + wmi_HD["SerialNumber"] + ". Size: " + wmi_HD["Size"];
             }
             return disk;
         }
