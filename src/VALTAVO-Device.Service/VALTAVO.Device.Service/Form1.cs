@@ -308,12 +308,12 @@ namespace WindowsFormsApp2
 
         
 
-        private void Form1_Show(object sender, EventArgs e)
+        private void Form1_Load(object sender, EventArgs e)
         {
             this.Hide();
         }
 
-        private void Form1_Load(object sender, EventArgs e)
+        private void Form1_Shown(object sender, EventArgs e)
         {
             this.Hide();
 
@@ -357,8 +357,8 @@ namespace WindowsFormsApp2
             this.Controls.Add(this.VALTAVOUpdateService);
             this.Name = "Form1";
             this.Text = "Form1";
-            this.Load += new System.EventHandler(this.Form1_Show);
-            this.Shown += new System.EventHandler(this.Form1_Load);
+            this.Load += new System.EventHandler(this.Form1_Load);
+            this.Shown += new System.EventHandler(this.Form1_Shown);
             this.ResumeLayout(false);
 
         }
