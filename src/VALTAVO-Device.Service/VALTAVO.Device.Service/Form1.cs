@@ -75,8 +75,8 @@ namespace WindowsFormsApp2
 
             string CPU = GetComponent("Win32_Processor", "Name");
             string GPU = GetComponent("Win32_VideoCOntroller", "Name");
-            string seribo = GetComponent("Win32_BaseBoard", "SerialNumber");
-            string seri = GetComponent("Win32_PhysicalMemory", "SerialNumber");
+            string Board = GetComponent("Win32_BaseBoard", "SerialNumber");
+            string SeriRAM = GetComponent("Win32_PhysicalMemory", "SerialNumber");
             string Name = GetComponent("Win32_ComputerSystem ", "name");
             string Model = GetComponent("Win32_ComputerSystem ", "Model");
             string UserName = GetComponent("Win32_ComputerSystem ", "UserName");
@@ -149,9 +149,9 @@ namespace WindowsFormsApp2
                     comd.Parameters.Add("@Model", Model);
                     comd.Parameters.Add("@CPU", CPU);
                     comd.Parameters.Add("@GPU", GPU);
-                    comd.Parameters.Add("@Board", seribo);
+                    comd.Parameters.Add("@Board", Board);
                     comd.Parameters.Add("@RAM", RAM.ToString());
-                    comd.Parameters.Add("@SeriRAM", seri);
+                    comd.Parameters.Add("@SeriRAM", SeriRAM);
                     comd.Parameters.Add("@DiskComputer", TotalDisk);
                     comd.Parameters.Add("@MAC", MAC);
                     comd.Parameters.Add("@AppList", applist);
@@ -169,9 +169,9 @@ namespace WindowsFormsApp2
                                   "~" + Model +
                                   "~" + CPU +
                                   "~" + GPU +
-                                  "~" + seribo +
+                                  "~" + Board +
                                  "~" + RAM +
-                                  "~" + seri +
+                                  "~" + SeriRAM +
                                   "~" + TotalDisk +
                                   "~" + MAC +
                                   "~" + applist +
@@ -262,16 +262,16 @@ namespace WindowsFormsApp2
             return macAddresses;
         }
 
-        public string GetComponent(string hwclass, string systax)
+        public string GetComponent(string hwclass, string property)
         {
             ManagementObjectSearcher mos = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM " + hwclass);
-            string cpuInfo = "";
+            string value = "";
             foreach (ManagementObject mo in mos.Get())
             {
 
-                cpuInfo = Convert.ToString(mo[systax]);
+                value = Convert.ToString(mo[property]);
             }
-            return cpuInfo; // return result
+            return value; // return result
         }
 
         public void WriteToFile(string Message)
