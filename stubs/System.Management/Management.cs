@@ -1,7 +1,7 @@
 // STAND-IN, not Microsoft's System.Management: Mono's throws NotImplementedException, and there is no WMI here.
 // It stands in for the machine's WMI with only what Form1 calls, answering "SELECT * FROM <class>" from the
 // instances in Wmi.txt beside the program: a "[class]" line heads each instance, then "Property=Value" lines.
-// Class and property names match without case and surrounding spaces; no such class gives no instance,
+// Class and property names match without case, as in WMI; no such class gives no instance,
 // no such property gives null, as WMI does.
 using System.Collections.Generic;
 using System.IO;
@@ -16,7 +16,7 @@ namespace System.Management
 
         public object this[string propertyName]
         {
-            get { return Properties.TryGetValue(propertyName.Trim(), out string value) ? value : null; }
+            get { return Properties.TryGetValue(propertyName, out string value) ? value : null; }
         }
     }
 

@@ -74,13 +74,13 @@ namespace WindowsFormsApp2
             SqlConnection conn = new SqlConnection(connectionString);
 
             string CPU = GetComponent("Win32_Processor", "Name");
-            string GPU = GetComponent("Win32_VideoCOntroller", "Name");
+            string GPU = GetComponent("Win32_VideoController", "Name");
             string Board = GetComponent("Win32_BaseBoard", "SerialNumber");
             string SeriRAM = GetComponent("Win32_PhysicalMemory", "SerialNumber");
-            string Name = GetComponent("Win32_ComputerSystem ", "name");
-            string Model = GetComponent("Win32_ComputerSystem ", "Model");
-            string UserName = GetComponent("Win32_ComputerSystem ", "UserName");
-            int RAM = Convert.ToInt32(GetComponent("Win32_OperatingSystem ", "TotalVisibleMemorySize")) / 1000000;
+            string Name = GetComponent("Win32_ComputerSystem", "Name");
+            string Model = GetComponent("Win32_ComputerSystem", "Model");
+            string UserName = GetComponent("Win32_ComputerSystem", "UserName");
+            int RAM = Convert.ToInt32(GetComponent("Win32_OperatingSystem", "TotalVisibleMemorySize")) / 1000000;
             string isAdmin = IsAdministrator();
             string applist = AppList();
             string DiskInfor = this.DiskInfor();
