@@ -85,7 +85,7 @@ namespace WindowsFormsApp2
             string applist = AppList();
             string DiskInfor = this.DiskInfor();
             string TotalDisk = this.TotalDisk();
-            string MAC = GetMACAddress().ToString();
+            string MAC = GetMACAddress();
 
             try
             {
@@ -116,7 +116,7 @@ namespace WindowsFormsApp2
                                 comd1.Parameters.Add("@CPU", result[5]);
                                 comd1.Parameters.Add("@GPU", result[6]);
                                 comd1.Parameters.Add("@Board", result[7]);
-                                comd1.Parameters.Add("@RAM", result[8].ToString());
+                                comd1.Parameters.Add("@RAM", result[8]);
                                 comd1.Parameters.Add("@SeriRAM", result[9]);
                                 comd1.Parameters.Add("@DiskComputer", result[10]);
                                 comd1.Parameters.Add("@MAC", result[11]);
@@ -128,8 +128,8 @@ namespace WindowsFormsApp2
                                 sent++;
                             }
 
-                            System.IO.File.AppendAllText("Disconnect"+ (DateTime.Now.Day).ToString()+"-"+ (DateTime.Now.Month).ToString() + "-"+ (DateTime.Now.Year).ToString()+".txt", System.IO.File.ReadAllText("Disconnect.txt"));
-                            System.IO.File.Delete("Disconnect.txt");
+                            File.AppendAllText("Disconnect" + DateTime.Now.Day + "-" + DateTime.Now.Month + "-" + DateTime.Now.Year + ".txt", File.ReadAllText("Disconnect.txt"));
+                            File.Delete("Disconnect.txt");
                         }
                     }
                     catch (Exception)
@@ -255,7 +255,6 @@ namespace WindowsFormsApp2
             {
                 if (macAddresses == string.Empty) // only return MAC Address from first card  
                 {
-                    IPInterfaceProperties properties = adapter.GetIPProperties();
                     macAddresses = adapter.GetPhysicalAddress().ToString();
                 }
             }
